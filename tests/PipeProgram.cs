@@ -22,6 +22,22 @@ public class PipeProgram : IDisposable
 
     public string Send(params string[] fields)
     {
+        // A connection that reaches the listener a server is closing is reset before it is read: try again.
+        for (int attempt = 1; ; attempt++)
+        {
+            try
+            {
+                return SendOnce(fields);
+            }
+            catch (IOException) when (attempt < 5)
+            {
+                System.Threading.Thread.Sleep(200);
+            }
+        }
+    }
+
+    private string SendOnce(string[] fields)
+    {
         using (NamedPipeClientStream client = new NamedPipeClientStream(".", mPipeName, PipeDirection.InOut))
         {
             client.Connect(20000);

@@ -24,7 +24,7 @@ namespace AmtComponent
         }
 
 
-        private enum StorageStatus
+        internal enum StorageStatus
         {
             UNEXIST,
             EXIST_LIFE,

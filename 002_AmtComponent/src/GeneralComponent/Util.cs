@@ -61,7 +61,8 @@ namespace GeneralComponent
 
         public static string getProcessDir()
         {
-            return Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            // The program's own folder; under Mono the process's main module is the runtime.
+            return Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
         }
 	}
 }

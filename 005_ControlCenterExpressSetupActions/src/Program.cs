@@ -243,6 +243,7 @@ namespace Control_Center_Express_Setup_Actions
         }
         private void Install_Drivers(string apro)
         {
+            Install_Drivers_AsUpIo(apro);
         }
         /// <summary>
         /// With c_clean "1", every top-level file in config is deleted except the three named ones.

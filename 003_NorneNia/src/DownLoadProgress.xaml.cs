@@ -93,7 +93,7 @@ namespace NorneNia
             }
             InitializeComponent();
             initCustomAttr(titlename);
-            BriveriaMultiLang.MultiLang.SetLanguageDictionary(this, "en-Us");
+            ValroTec.Util.MultiLang.SetLanguageDictionary(this, "en-Us");
             downLoadLabel.Text = (string)this.Resources["DEPLOY_DEPLOYING_DEVICE_TITLE"];
         }
 
@@ -258,8 +258,8 @@ namespace NorneNia
         }
         private void runRealy()
         {
-            RalsaniaShare.getRelayFolder();
-            String relaypath = RalsaniaShare.getRelayPath();
+            AproShare.getRelayFolder();
+            String relaypath = AproShare.getRelayPath();
             ProcessStartInfo start = new ProcessStartInfo();
             start.WindowStyle = ProcessWindowStyle.Hidden;
 

@@ -27,11 +27,11 @@ namespace NorneNia
         Boolean mTest = false;
         Boolean mDown = false;
         wait_circle mWaitCircle;
-        RalsaniaShare mRalsaniaDownalod;
+        AproShare mRalsaniaDownalod;
         bool mConnectServerSucess = false;
         public ServerConnectCheck(String titleName, bool isdown, String version)
         {
-            mRalsaniaDownalod = new RalsaniaShare(mlog);
+            mRalsaniaDownalod = new AproShare(mlog);
             mDown = isdown;
             m_Version = version;
             m_TitleName = titleName;
@@ -57,7 +57,7 @@ namespace NorneNia
         {
             HttpWebRequest con = (HttpWebRequest)WebRequest.Create(ip);
             con.Timeout = timeout;
-            con.Headers.Add("Authorization", RalsaniaSec.getSecToken());
+            con.Headers.Add("Authorization", AproSec.getSecToken());
             con.ServerCertificateValidationCallback = (a, b, c, d) => { return true; };
             String res = "";
             StreamReader st = null;
@@ -110,8 +110,8 @@ namespace NorneNia
         {
             bool isSuceess=false;
             String urlConsole = "https://" + m_ServiceIp + ":" + m_ServerPort + "/setting";
-            String urlAgent = "https://" + m_ServiceIp + ":" + m_ServerPort + "/ralsania/port";
-            String defaultAccont = "https://" + m_ServiceIp + ":" + m_ServerPort + "/ralsania/account";
+            String urlAgent = "https://" + m_ServiceIp + ":" + m_ServerPort + "/apro/port";
+            String defaultAccont = "https://" + m_ServiceIp + ":" + m_ServerPort + "/apro/account";
             String resJson1 = getServerRes(urlConsole, m_ServerPort, 30000);
             if (resJson1.Length == 0)
             {
@@ -297,7 +297,7 @@ namespace NorneNia
             log(" onClosing = "+mConnectServerSucess.ToString()); 
             if (!mConnectServerSucess)
             {
-                Application.Current.Shutdown(RalsaniaShare.EXIT_UI_CANCEL);
+                Application.Current.Shutdown(AproShare.EXIT_UI_CANCEL);
             }
         }
     }

@@ -22,7 +22,7 @@ namespace NorneNia
             this.initCustomAttr();
             // The language dictionary must be set before reading "confirm" from Resources;
             // otherwise the lookup finds no entry and the button caption stays empty.
-            BriveriaMultiLang.MultiLang.SetLanguageDictionary(this, "en-Us");
+            ValroTec.Util.MultiLang.SetLanguageDictionary(this, "en-Us");
             
             this.text_btnConfirm.Text = (string)this.Resources["confirm"];
             mErrorMsg = errormsg;

@@ -16,6 +16,11 @@ namespace NorneNia.Util
         /// </summary>
         public const int EXIT_UI_CANCEL = 30002;
 
+        /// <summary>
+        /// The UI's exit code when the deploy succeeded; the installer waits for it.
+        /// </summary>
+        public const int EXIT_UI_SUCCESS = 30001;
+
         private logs mlog;
 
         public AproShare(logs log)

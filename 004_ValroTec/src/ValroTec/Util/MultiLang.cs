@@ -4,7 +4,7 @@ using System.Windows;
 
 namespace ValroTec.Util
 {
-    class MultiLang
+    public class MultiLang
     {
         /// <summary>
         /// Merges exactly one string resource file into the window, picked by culture name. A

@@ -33,17 +33,11 @@ namespace Intel.Manageability
         }
 
         public string Host { get; }
-        public string UserName { get; }
-        public string Password { get; }
-        public bool Secure { get; }
         public ServerCertificateValidationCallback CertificateValidationCallback { get; set; }
 
         public ConnectionInfoEX(string host, string userName, string password, bool secure, string certificate)
         {
             Host = host;
-            UserName = userName;
-            Password = password;
-            Secure = secure;
         }
 
         public ConnectionInfoEX(string host, string userName, string password, bool secure, string certificate, AuthMethod auth,

@@ -16,14 +16,14 @@ namespace AmtEventHanlder
         public void addCount()
         {
             Interlocked.Increment(ref mRunCount);
-            mTimer.Stop();
+            lock (mTimer) { mTimer.Stop(); }
         }
         public void removeCount()
         {
             // The last client to finish restarts the idle countdown.
             if (Interlocked.Decrement(ref mRunCount) == 0)
             {
-                mTimer.Start();
+                lock (mTimer) { mTimer.Start(); }
             }
         }
         private logs mlog = new logs("AmtServer", true);
@@ -69,7 +69,7 @@ namespace AmtEventHanlder
                 }
                 // Stopped as soon as a connection arrives, before the worker thread raises the
                 // count.
-                mTimer.Stop();
+                lock (mTimer) { mTimer.Stop(); }
                 Thread t = new Thread(() => ThreadProc(pipe));
                 t.Start();
             }

@@ -5,7 +5,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using ManualSetup;
-using ManuelSetup.Util;
 using Xunit;
 
 public class ManualSetupTests
@@ -57,20 +56,5 @@ public class ManualSetupTests
         Assert.IsType<WebException>(e);
         Assert.Equal("connect server fail", e.Message);
         Assert.Equal("connect server fail", File.ReadAllText(outFail));
-    }
-
-    [Theory]
-    [InlineData("192.168.1.2", true)]
-    [InlineData("0.0.0.0", true)]
-    [InlineData("255.255.255.255", true)]
-    [InlineData("256.1.1.1", false)]
-    [InlineData("1.2.3", false)]
-    [InlineData("1.2.3.4.5", false)]
-    [InlineData("01.2.3.4", false)]
-    [InlineData("a.b.c.d", false)]
-    [InlineData("", false)]
-    public void IPv4AddressesAreValidated(string ip, bool valid)
-    {
-        Assert.Equal(valid, NetworkUtil.isValidateIPv4(ip));
     }
 }

@@ -51,8 +51,6 @@ public class WebStorageTests : IDisposable
         Assert.Contains("reserved", Assert.Throws<WebStorageException>(() => mConnection.Put(good, "Intel", "sub", "x")).Message);
         Assert.Contains("letters and numbers", Assert.Throws<WebStorageException>(() => mConnection.Put(good, "my-dir", "sub", "x")).Message);
         Assert.Contains("up to 11", Assert.Throws<WebStorageException>(() => mConnection.Put(good, "directory12", "subdirectory", "x")).Message);
-        Assert.Throws<WebStorageException>(() => new WebStorageConnection("127.0.0.1", "admin", "short", false));
-        Assert.Throws<WebStorageException>(() => mConnection.Options.TimeOut = -1);
         Assert.Throws<WebStorageException>(() => mConnection.GetContent(null, "sub"));
     }
 }

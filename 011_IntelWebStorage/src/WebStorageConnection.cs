@@ -298,8 +298,10 @@ namespace Intel.WebStorage
         /// <returns>data for file</returns>
         public byte[] Get(string directory, string subdirectory, string fileName)
         {
-            validateArgument(directory, "Directory");
-            validateArgument(subdirectory, "Subdirectory");
+            if (!String.IsNullOrEmpty(directory))
+                validateArgument(directory, "Directory");
+            if (!String.IsNullOrEmpty(subdirectory))
+                validateArgument(subdirectory, "Subdirectory");
             Uri uri = getURI(directory, subdirectory, fileName);
             byte[] data = Send(HttpRequestMethod.GET, uri);
             return data;
@@ -441,9 +443,11 @@ namespace Intel.WebStorage
                 if (data != null && dataLength != null)
                 {
                     endpoint.ContentLength = (long)dataLength;
-                    endpoint.GetRequestStream().Write(data, 0, (int)dataLength);
-                    endpoint.GetRequestStream().Flush();
-                    endpoint.GetRequestStream().Close();
+                    using (Stream requestStream = endpoint.GetRequestStream())
+                    {
+                        requestStream.Write(data, 0, (int)dataLength);
+                        requestStream.Flush();
+                    }
                 }
                 byte[] bytes = new byte[DEFAULT_BUFFER_SIZE];
                 Int32 bytesRead = 0;
@@ -468,16 +472,18 @@ namespace Intel.WebStorage
                     WebException we = (WebException)e;
                     if (we.Response != null && we.Response is System.Net.HttpWebResponse)
                     {
-                        HttpWebResponse errorResponse = we.Response as HttpWebResponse;
-                        if (errorResponse.StatusCode == System.Net.HttpStatusCode.NotFound)
+                        using (HttpWebResponse errorResponse = we.Response as HttpWebResponse)
                         {
-                            throw new WebStorageConnectionException("File at " + address.AbsolutePath + " not found. Returned Status: " + errorResponse.StatusDescription, we);
+                            if (errorResponse.StatusCode == System.Net.HttpStatusCode.NotFound)
+                            {
+                                throw new WebStorageConnectionException("File at " + address.AbsolutePath + " not found. Returned Status: " + errorResponse.StatusDescription, we);
+                            }
+                            else
+                            {
+                                throw new WebStorageConnectionException("Failed to estalish connection to the AMT. Returned Status: " + errorResponse.StatusDescription, we);
+                            }
                         }
-                        else
-                        {
-                            throw new WebStorageConnectionException("Failed to estalish connection to the AMT. Returned Status: " + errorResponse.StatusDescription, we);
-                        }
-                        
+
                     }
                     else
                     {

@@ -112,6 +112,10 @@ namespace Intel.WebStorage
                     }
                     ClientCertificate = this.getCertFromStore(value)[0];
                 }
+                else
+                {
+                    ClientCertificate = null;
+                }
                 _clientCertificareCN = value;
             }
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Security;
 using System.Text;
 
 namespace Intel.WebStorage
@@ -116,19 +117,19 @@ namespace Intel.WebStorage
             sb.Append("<metadata>");
             sb.Append("<headers>");
             if (!String.IsNullOrEmpty(ContentType))
-                sb.Append("<h>Content-Type:" + ContentType + "</h>");
+                sb.Append("<h>Content-Type:" + SecurityElement.Escape(ContentType) + "</h>");
             if (!String.IsNullOrEmpty(ContentEncoding))
-                sb.Append("<h>Content-Encoding:" + ContentEncoding + "</h>");
+                sb.Append("<h>Content-Encoding:" + SecurityElement.Escape(ContentEncoding) + "</h>");
             if (!String.IsNullOrEmpty(ContentDisposition))
-                sb.Append("<h>Content-Disposition:" + ContentDisposition + "</h>");
+                sb.Append("<h>Content-Disposition:" + SecurityElement.Escape(ContentDisposition) + "</h>");
             if (!String.IsNullOrEmpty(CacheControl))
-                sb.Append("<h>Cache-Control:" + CacheControl + "</h>");
+                sb.Append("<h>Cache-Control:" + SecurityElement.Escape(CacheControl) + "</h>");
             if (!String.IsNullOrEmpty(XFrameOptions))
-                sb.Append("<h>X-Frame-Options:" + XFrameOptions + "</h>");
+                sb.Append("<h>X-Frame-Options:" + SecurityElement.Escape(XFrameOptions) + "</h>");
             sb.Append("</headers>");
             if (!String.IsNullOrEmpty(Link))
             {
-                sb.Append("<link>" + Link + "</link>");
+                sb.Append("<link>" + SecurityElement.Escape(Link) + "</link>");
             }
             sb.Append("</metadata>");            
             return sb.ToString();

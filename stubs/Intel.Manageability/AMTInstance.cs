@@ -1,7 +1,8 @@
 // Stand-in for the Intel AMT high-level API (Intel.Manageability) and for the AMT device itself.
 // The device answers only for this machine's loopback hosts (127.x, localhost, ::1); any other host
 // fails to connect with a ManageabilityException. Device state (PET subscriptions, web-storage files,
-// IDER session) is kept per host for the life of the process and shared by every instance of that host.
+// IDER session) is kept per host for the life of the process and shared by every instance of that host;
+// each CreateEX is one connection, which refuses to be used once it is disposed.
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -57,7 +58,7 @@ namespace Intel.Manageability
 
     public static class AMTInstanceFactory
     {
-        private static readonly Dictionary<string, AMTInstance> mDevices = new Dictionary<string, AMTInstance>();
+        private static readonly Dictionary<string, AMTDevice> mDevices = new Dictionary<string, AMTDevice>();
 
         public static IAMTInstance CreateEX(ConnectionInfoEX connection)
         {
@@ -72,25 +73,55 @@ namespace Intel.Manageability
             {
                 if (!mDevices.ContainsKey(host))
                 {
-                    mDevices[host] = new AMTInstance();
+                    mDevices[host] = new AMTDevice();
                 }
-                return mDevices[host];
+                return new AMTInstance(mDevices[host]);
             }
         }
     }
 
     /// <summary>
-    /// One device; every instance of a host shares it, so Dispose leaves its state as it is.
+    /// One device; every connection to its host shares it.
     /// </summary>
-    internal class AMTInstance : IAMTInstance
+    internal class AMTDevice
     {
         public EventsApi Events { get; } = new EventsApi();
         public WebStorageApi WebStorage { get; } = new WebStorageApi();
         public AlarmClockApi AlarmClock { get; } = new AlarmClockApi();
         public RedirectionIDERApi RedirectionIDER { get; } = new RedirectionIDERApi();
+    }
+
+    /// <summary>
+    /// One connection to a device; Dispose closes it and leaves the device's state as it is.
+    /// </summary>
+    internal class AMTInstance : IAMTInstance
+    {
+        private readonly AMTDevice mDevice;
+        private bool mDisposed;
+
+        public AMTInstance(AMTDevice device)
+        {
+            mDevice = device;
+        }
+
+        public EventsApi Events => Device.Events;
+        public WebStorageApi WebStorage => Device.WebStorage;
+        public AlarmClockApi AlarmClock => Device.AlarmClock;
+        public RedirectionIDERApi RedirectionIDER => Device.RedirectionIDER;
+
+        private AMTDevice Device
+        {
+            get
+            {
+                if (mDisposed)
+                    throw new ObjectDisposedException("IAMTInstance");
+                return mDevice;
+            }
+        }
 
         public void Dispose()
         {
+            mDisposed = true;
         }
     }
 }

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using System.Xml.Linq;
 using Intel.WebStorage;
 using Xunit;
 
@@ -52,5 +54,23 @@ public class WebStorageTests : IDisposable
         Assert.Contains("letters and numbers", Assert.Throws<WebStorageException>(() => mConnection.Put(good, "my-dir", "sub", "x")).Message);
         Assert.Contains("up to 11", Assert.Throws<WebStorageException>(() => mConnection.Put(good, "directory12", "subdirectory", "x")).Message);
         Assert.Throws<WebStorageException>(() => mConnection.GetContent(null, "sub"));
+    }
+
+    [Fact]
+    public void AFileInTheMainDirectoryIsReadWithNoDirectoryNames()
+    {
+        mConnection.Put(MakeFile("main.htm", new byte[] { 1, 2, 3 }));
+        Assert.Equal(new byte[] { 1, 2, 3 }, mConnection.Get(null, null, "main.htm"));
+    }
+
+    [Fact]
+    public void MetadataValuesAreEscapedAndAnEmptyCertificateNameDropsTheCertificate()
+    {
+        Headers headers = new Headers { ContentType = "text/html", Link = "Q&A <1>" };
+        Assert.Equal("Q&A <1>", XElement.Parse(headers.ToString()).Element("link").Value);
+
+        mConnection.Options.ClientCertificate = new X509Certificate2();
+        mConnection.Options.ClientCertificateCommonName = "";
+        Assert.Null(mConnection.Options.ClientCertificate);
     }
 }

@@ -28,7 +28,10 @@ namespace AmtEventHanlder
                 return "Don't connect to Amt Server";
             log("reigisterPet");
             if (checkServiceExist(serverip,amt))
+            {
+                amt.Dispose();
                 return "OK";
+            }
             string ret = "OK";
             try
             {
@@ -55,7 +58,10 @@ namespace AmtEventHanlder
             // Nothing to remove when no subscription targets this address, so this reports
             // success.
             if (!checkServiceExist(serverip,amt))
+            {
+                amt.Dispose();
                 return "OK";
+            }
             string ret = "OK";
             try
             {
@@ -68,13 +74,14 @@ namespace AmtEventHanlder
                 log("unRegisterPet "+e.Message);
                 ret = e.Message;
             }
+            amt.Dispose();
             return ret;
 
         }
         /// <summary>
         /// True only when a subscription with a filter has a listener address comparing equal to
-        /// serviceIP; enumeration errors are logged and count as not found. Disposes the instance
-        /// it is given.
+        /// serviceIP; enumeration errors are logged and count as not found. The caller disposes
+        /// the instance it gives.
         /// </summary>
         private bool checkServiceExist(string serviceIP,IAMTInstance amt)
         {
@@ -98,7 +105,6 @@ namespace AmtEventHanlder
             {
                 log("checkServiceExist " + e.Message);
             }
-            amt.Dispose();
             return service;
         }
         /// <summary>
@@ -109,7 +115,9 @@ namespace AmtEventHanlder
             IAMTInstance amt = connectAmt();
             if (amt == null)
                 return "0";
-            if (!checkServiceExist(serviceIP,amt))
+            bool exist = checkServiceExist(serviceIP,amt);
+            amt.Dispose();
+            if (!exist)
                 return "0";
             return "1";
         }

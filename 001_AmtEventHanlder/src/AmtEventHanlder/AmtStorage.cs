@@ -78,9 +78,10 @@ namespace AmtEventHanlder
         public List<FileStroage> getfiles()
         {
             List<FileStroage> list = new List<FileStroage>();
+            IAMTInstance amt = null;
             try
             {
-                IAMTInstance amt = connectAmt();
+                amt = connectAmt();
                 if (amt == null)
                 {
                     log("connectAmt fail");
@@ -100,6 +101,8 @@ namespace AmtEventHanlder
             {
                 log("Failed to get the web storage metadata.\n" + e.Message);
             }
+            if (amt != null)
+                amt.Dispose();
             return list;
         }
         /// <summary>

@@ -15,15 +15,22 @@ namespace AmtEventHanlder
         private long mRunCount;
         public void addCount()
         {
-            Interlocked.Increment(ref mRunCount);
-            lock (mTimer) { mTimer.Stop(); }
+            lock (mTimer)
+            {
+                Interlocked.Increment(ref mRunCount);
+                mTimer.Stop();
+            }
         }
         public void removeCount()
         {
-            // The last client to finish restarts the idle countdown.
-            if (Interlocked.Decrement(ref mRunCount) == 0)
+            // The last client to finish restarts the idle countdown; the count and the timer change
+            // under one lock, so a client that starts meanwhile always stops it.
+            lock (mTimer)
             {
-                lock (mTimer) { mTimer.Start(); }
+                if (Interlocked.Decrement(ref mRunCount) == 0)
+                {
+                    mTimer.Start();
+                }
             }
         }
         private logs mlog = new logs("AmtServer", true);

@@ -19,7 +19,7 @@ namespace NetComponent
         private string mSubProtocol;
        
         private string mIp = "127.0.0.1";
-        private bool mIgnoreCert = true;
+        private bool mIgnoreCert = false;
         private bool mIsWss = true;
         private LogsSpace.logs mlog;
         private ClientWebSocket mCws;
@@ -78,6 +78,14 @@ namespace NetComponent
             }
             catch(Exception ex)
             {
+                if (mCws != null)
+                {
+                    mCws.Dispose();
+                }
+                if (mCancelToken != null)
+                {
+                    mCancelToken.Dispose();
+                }
                 mCws = null;
                 mCancelToken = null;
                 if (mIgnoreCert)

@@ -87,6 +87,12 @@ namespace PipeIpc
             {
                 int ss = buffersize == 0 ? mBufferSize : buffersize;
                 mReadCount = mPtream.Read(mBuffer, 0, ss);
+                // A fixed-size read, such as the 4 bytes of an int, goes on until it has them all.
+                while (buffersize != 0 && mReadCount > 0 && mReadCount < ss)
+                {
+                    int more = mPtream.Read(mBuffer, mReadCount, ss - mReadCount);
+                    mReadCount = more == 0 ? 0 : mReadCount + more;
+                }
 
                 if (mReadCount == 0)
                 {

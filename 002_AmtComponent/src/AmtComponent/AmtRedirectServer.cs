@@ -418,6 +418,14 @@ namespace AmtComponent
                     return "connect remove fail";
                 }
             }
+            finally
+            {
+                // An instance that start() did not keep in mAmt is released here.
+                if (this.mAmt != tmpAmt)
+                {
+                    tmpAmt.Dispose();
+                }
+            }
 
             return "OK";
 

@@ -40,11 +40,14 @@ namespace AmtComponent
 
         public void removeWs()
         {
-            if (Interlocked.Decrement(ref mWsCount) == 0)
-                if (mClientList.IsEmpty && !mRun)
-                {
-                    mTimer.Start();
-                }
+            lock (mTimer)
+            {
+                if (Interlocked.Decrement(ref mWsCount) == 0)
+                    if (mClientList.IsEmpty && !mRun)
+                    {
+                        mTimer.Start();
+                    }
+            }
         }
 
 
@@ -67,8 +70,11 @@ namespace AmtComponent
                     break;
                 }
 
-                mTimer.Stop();
-                mRun = true;
+                lock (mTimer)
+                {
+                    mTimer.Stop();
+                    mRun = true;
+                }
                 WebAmtRequest sR = new WebAmtRequest(pipe, mlog, mClientList, this);
                 sR.run();
 

@@ -15,7 +15,7 @@ namespace NetComponent
         private string mIp = "127.0.0.1";
         private string mSubProtocol;
         //--------------------------------
-        private bool mIgnoreCert = true;
+        private bool mIgnoreCert = false;
         private bool mIsWss = true;
         //--------------------------------
         private LogsSpace.logs mlog;
@@ -72,6 +72,10 @@ namespace NetComponent
             }
             catch (Exception e)
             {
+                if (mCws != null)
+                    mCws.Dispose();
+                if (mCancelToken != null)
+                    mCancelToken.Dispose();
                 mCws = null;
                 mCancelToken = null;
                 if (mIgnoreCert)

@@ -89,6 +89,12 @@ namespace PipeIpc
                 int size = buffersize == 0 ? mBufferSize : buffersize;
 
                 mReadCount = mPtream.Read(mBuffer, 0, size);
+                // A fixed-size read, such as the 4 bytes of an int, goes on until it has them all.
+                while (buffersize != 0 && mReadCount > 0 && mReadCount < size)
+                {
+                    int more = mPtream.Read(mBuffer, mReadCount, size - mReadCount);
+                    mReadCount = more == 0 ? 0 : mReadCount + more;
+                }
                 if (mReadCount == 0)
                 {
                     mReadCount = -1;

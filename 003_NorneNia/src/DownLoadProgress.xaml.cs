@@ -110,19 +110,32 @@ namespace NorneNia
             }
             char[] chars = new char[512];
 
-            // No newline is written after the value, but the reply is read with ReadLine. The
-            // other end must therefore end its reply with a line break, or this call blocks.
-            mWriter.Write(msg);
-            mWriter.Flush();
-            log("ReadLine " + key);
-            // ReadLine has no timeout and blocks this worker thread until a line arrives. A null
-            // return means the pipe was closed.
-            string recvstr = mReader.ReadLine();
+            string recvstr = null;
+            try
+            {
+                // No newline is written after the value, but the reply is read with ReadLine. The
+                // other end must therefore end its reply with a line break, or this call blocks.
+                mWriter.Write(msg);
+                mWriter.Flush();
+                log("ReadLine " + key);
+                // ReadLine has no timeout and blocks this worker thread until a line arrives. A
+                // null return, or an exception, means the pipe was closed.
+                recvstr = mReader.ReadLine();
+            }
+            catch (System.Exception e)
+            {
+                log("writePipe exception " + e.Message);
+            }
             if (recvstr == null || recvstr.Length == 0)
             {
                 log("read line fail," + key);
                 mErrorMsg = "pipe connect fail";
                 return false;
+            }
+            if (recvstr.CompareTo("OK") != 0)
+            {
+                // The relay rejected this setting; its reply is the error.
+                mErrorMsg = recvstr;
             }
             return recvstr.CompareTo("OK") == 0 ? true : false;
         }
@@ -178,7 +191,15 @@ namespace NorneNia
                 return "pipe connect fail";
             }
             log("ReadLine msg" + msg);
-            recvstr = mReader.ReadLine();
+            try
+            {
+                recvstr = mReader.ReadLine();
+            }
+            catch (System.Exception e)
+            {
+                log("getPipe read exception " + e.Message);
+                recvstr = null;
+            }
             if (recvstr == null || recvstr.Length == 0)
             {
                 log("read pipe fail");
@@ -270,10 +291,18 @@ namespace NorneNia
             {
                 // A relay that is already running is reused only when its executable path matches
                 // the one this tool would start. Otherwise a new relay is launched.
-                if (processes[idx].MainModule.FileName.CompareTo(relaypath) == 0)
+                try
                 {
-                    mRealyProcess = processes[idx];
-                    break;
+                    if (processes[idx].MainModule.FileName.CompareTo(relaypath) == 0)
+                    {
+                        mRealyProcess = processes[idx];
+                        break;
+                    }
+                }
+                catch (System.Exception e)
+                {
+                    // A relay of another user cannot be read and is not reused.
+                    log("relay process " + e.Message);
                 }
             }
             if (mRealyProcess == null)
@@ -292,18 +321,23 @@ namespace NorneNia
             }
             // The settings go out in this fixed order, and each write waits for one reply line
             // before the next is sent. Reordering or adding fields changes what the other end of
-            // the pipe receives at each step.
-            writePipe(mServerIp, "server ip");
+            // the pipe receives at each step. The first setting that fails ends the session.
             string sport = Convert.ToString(mServerPort);
-            writePipe(sport, "server port");
-            writePipe(mClientIp, "client ip");
-            writePipe(mPortClient, "port client");
-            writePipe(mAccount, "account");
-            writePipe(mPassword, "password");
-            writePipe(mPortDesktop, "desktop port");
-            writePipe(mPortUndeploy, "undeploy port");
-            writePipe(mPortAuto, "auto port");
-            writePipe(mPortManuel, "manuel port");
+            bool written = writePipe(mServerIp, "server ip")
+                && writePipe(sport, "server port")
+                && writePipe(mClientIp, "client ip")
+                && writePipe(mPortClient, "port client")
+                && writePipe(mAccount, "account")
+                && writePipe(mPassword, "password")
+                && writePipe(mPortDesktop, "desktop port")
+                && writePipe(mPortUndeploy, "undeploy port")
+                && writePipe(mPortAuto, "auto port")
+                && writePipe(mPortManuel, "manuel port");
+            if (!written)
+            {
+                setErrorClose(mErrorMsg);
+                return;
+            }
             log("onRemoteUpdate");                       
             string key_check = checkKeyResult();
             // A reply other than "OK" is treated as JSON with status and msg fields. If it does
@@ -358,7 +392,17 @@ namespace NorneNia
                 while (true)
                 {
                     log("before read pipe");
-                    string line = mReader.ReadLine();
+                    string line = null;
+                    try
+                    {
+                        line = mReader.ReadLine();
+                    }
+                    catch (System.Exception e)
+                    {
+                        // The pipe was closed under this read, e.g. when the user closed the
+                        // window; it ends the loop below like a closed pipe.
+                        log("read pipe exception " + e.Message);
+                    }
                     log("after read pipe" + line);
                     if (line == null || line.Length == 0)
                     {
@@ -449,6 +493,7 @@ namespace NorneNia
                             //没有一个成功 ， 如果有一个成功 再发一个close 消息不符合服务端的要求 ， 只要有一个成功 不会由UserDeploy 
                             //发送10 .... 消息 ， 所以不会走到这里
                             sendClose();
+                            return;
                         }                        
                     }
                     else if (mode.Equals("connect"))

@@ -37,10 +37,10 @@ namespace NorneNia
             m_TitleName = titleName;
             mBindingAttr = new StyleableWindow.WinBindingAttr(this, true, true, false, false, true);
             DataContext = mBindingAttr;
-            mBindingAttr.GetScaleResize().setControl(ResizePanel);
             mBindingAttr.TitleName = m_TitleName;
             mBindingAttr.setTitleBKRgb(244, 244, 244);
             InitializeComponent();
+            mBindingAttr.GetScaleResize().setControl(ResizePanel);
             if (mTest)
             {
                 editSeverip.firstBox.Text = "192";
@@ -148,9 +148,9 @@ namespace NorneNia
                 String portAuto = data1["AutoDeploy"];
                 String accont = data3.account;
                 String password = data3.password;
-                String portClient = "";
-                String portDesktop = "";
-                String portUndeploy = "";
+                String portClient = null;
+                String portDesktop = null;
+                String portUndeploy = null;
                 if (maneulPort == null || portAuto == null)
                 {
                     closeWaitUi();
@@ -279,6 +279,11 @@ namespace NorneNia
             catch (FormatException)
             {
                 showErrorDialog("Please confirm that you have entered server port format.");
+                return;
+            }
+            catch (OverflowException)
+            {
+                showErrorDialog("Please confirm that the port exceeds 65535");
                 return;
             }
             m_ServiceIp = editSeverip.firstBox.Text + "." + editSeverip.secondBox.Text + "." + editSeverip.thirdBox.Text + "." + editSeverip.fourthBox.Text;

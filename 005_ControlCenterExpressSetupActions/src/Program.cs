@@ -399,6 +399,7 @@ namespace Control_Center_Express_Setup_Actions
                     }
                     catch (Exception e)
                     {
+                        regKey.Close();
                         throw e;
                     }
                 }
@@ -536,6 +537,7 @@ namespace Control_Center_Express_Setup_Actions
             // Written only after the setup tool or the repair loop succeeds, so the next install
             // compares against a working version.
             regKey.SetValue("Current", currentVersion as string, RegistryValueKind.String);
+            regKey.Close();
         }
         private void Install_Storage(string apro)
         {

@@ -20,6 +20,10 @@ namespace DBTool
         /// </summary>
         static string appPathx64 = "SOFTWARE\\WOW6432Node\\975B70D5-6C1A-445C-8F77-30850E30E0BF";
         static string appPathx86 = "SOFTWARE\\975B70D5-6C1A-445C-8F77-30850E30E0BF";
+        /// <summary>
+        /// The setup tool in the config folder beside this program, whatever the working directory.
+        /// </summary>
+        static string setupTool = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config", "AproDataSetup.exe");
 
         /// <summary>
         /// Fields follow the byte order of the trailer stored at the end of each backup file. Pack
@@ -334,13 +338,15 @@ namespace DBTool
 
         private void Worker_DoWork_Backup(object sender, DoWorkEventArgs e)
         {
-            // The relative FileName resolves against the current working directory, not the folder
-            // of this executable. The folder path is quoted so spaces survive. BackUp shows its
-            // own result and does not restart the console service.
-            var proc = Process.Start(new ProcessStartInfo { FileName = "./config/AproDataSetup.exe", UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true, Arguments = "--backup --file \"" + e.Argument.ToString() + "\"", CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden });
-            proc.WaitForExit();
-            var errorMsg = proc.StandardError.ReadToEnd();
+            // The tool is found beside this executable, whatever the working directory. The folder
+            // path is quoted so spaces survive. BackUp shows its own result and does not restart
+            // the console service.
+            var proc = Process.Start(new ProcessStartInfo { FileName = setupTool, UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true, Arguments = "--backup --file \"" + e.Argument.ToString() + "\"", CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden });
+            // Both pipes are read while the tool runs, so a full pipe cannot stop it.
+            var errorRead = proc.StandardError.ReadToEndAsync();
             var stdMsg = proc.StandardOutput.ReadToEnd();
+            proc.WaitForExit();
+            var errorMsg = errorRead.Result;
             if (proc.ExitCode == 0)
             {
                 MessageBox.Show((string)Application.Current.Resources["Success"], (string)Application.Current.Resources["Message"], MessageBoxButton.OK, MessageBoxImage.Asterisk);
@@ -349,53 +355,72 @@ namespace DBTool
             {
                 MessageBox.Show((string)("Exit code: " + proc.ExitCode.ToString() + " " + (!String.IsNullOrEmpty(errorMsg) ? " " + errorMsg : "") + " " + (!String.IsNullOrEmpty(stdMsg) ? " " + stdMsg : "")), (string)Application.Current.Resources["Error"], MessageBoxButton.OK, MessageBoxImage.Error);
             }
+            proc.Close();
         }
 
         private void Worker_DoWork_Cleanup(object sender, DoWorkEventArgs e)
         {
-            var proc = Process.Start(new ProcessStartInfo { FileName = "./config/AproDataSetup.exe", UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true, Arguments = "-c", CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden });
+            var proc = Process.Start(new ProcessStartInfo { FileName = setupTool, UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true, Arguments = "-c", CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden });
+            var errorRead = proc.StandardError.ReadToEndAsync();
+            var stdMsg = proc.StandardOutput.ReadToEnd();
             proc.WaitForExit();
-            ShowResult(proc.ExitCode, proc.StandardOutput.ReadToEnd(), proc.StandardError.ReadToEnd());
+            ShowResult(proc.ExitCode, stdMsg, errorRead.Result);
+            proc.Close();
         }
 
         private void Worker_DoWork_Install(object sender, DoWorkEventArgs e)
         {
             // The port was parsed as a ushort and written back as digits only, so it needs no
             // quoting.
-            var proc = Process.Start(new ProcessStartInfo { FileName = "./config/AproDataSetup.exe", UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true, Arguments = "-i -t " + e.Argument.ToString(), CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden });
+            var proc = Process.Start(new ProcessStartInfo { FileName = setupTool, UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true, Arguments = "-i -t " + e.Argument.ToString(), CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden });
+            var errorRead = proc.StandardError.ReadToEndAsync();
+            var stdMsg = proc.StandardOutput.ReadToEnd();
             proc.WaitForExit();
-            ShowResult(proc.ExitCode, proc.StandardOutput.ReadToEnd(), proc.StandardError.ReadToEnd());
+            ShowResult(proc.ExitCode, stdMsg, errorRead.Result);
+            proc.Close();
         }
 
         private void Worker_DoWork_Recovery(object sender, DoWorkEventArgs e)
         {
             // The path comes from the selected list entry and is quoted so spaces survive.
-            var proc = Process.Start(new ProcessStartInfo { FileName = "./config/AproDataSetup.exe", UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true, Arguments = "--recovery --file \"" + e.Argument.ToString() + "\"", CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden });
+            var proc = Process.Start(new ProcessStartInfo { FileName = setupTool, UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true, Arguments = "--recovery --file \"" + e.Argument.ToString() + "\"", CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden });
+            var errorRead = proc.StandardError.ReadToEndAsync();
+            var stdMsg = proc.StandardOutput.ReadToEnd();
             proc.WaitForExit();
-            ShowResult(proc.ExitCode, proc.StandardOutput.ReadToEnd(), proc.StandardError.ReadToEnd());
+            ShowResult(proc.ExitCode, stdMsg, errorRead.Result);
+            proc.Close();
         }
 
         private void Worker_DoWork_Restore(object sender, DoWorkEventArgs e)
         {
-            var proc = Process.Start(new ProcessStartInfo { FileName = "./config/AproDataSetup.exe", UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true, Arguments = "-r -t " + e.Argument.ToString(), CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden });
+            var proc = Process.Start(new ProcessStartInfo { FileName = setupTool, UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true, Arguments = "-r -t " + e.Argument.ToString(), CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden });
+            var errorRead = proc.StandardError.ReadToEndAsync();
+            var stdMsg = proc.StandardOutput.ReadToEnd();
             proc.WaitForExit();
-            ShowResult(proc.ExitCode, proc.StandardOutput.ReadToEnd(), proc.StandardError.ReadToEnd());
+            ShowResult(proc.ExitCode, stdMsg, errorRead.Result);
+            proc.Close();
         }
 
         private void Worker_DoWork_Rescure(object sender, DoWorkEventArgs e)
         {
-            var proc = Process.Start(new ProcessStartInfo { FileName = "./config/AproDataSetup.exe", UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true, Arguments = "--rescure", CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden });
+            var proc = Process.Start(new ProcessStartInfo { FileName = setupTool, UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true, Arguments = "--rescure", CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden });
+            var errorRead = proc.StandardError.ReadToEndAsync();
+            var stdMsg = proc.StandardOutput.ReadToEnd();
             proc.WaitForExit();
-            ShowResult(proc.ExitCode, proc.StandardOutput.ReadToEnd(), proc.StandardError.ReadToEnd());
+            ShowResult(proc.ExitCode, stdMsg, errorRead.Result);
+            proc.Close();
         }
 
         private void Worker_DoWork_UnInstall(object sender, DoWorkEventArgs e)
         {
             // arg is never set in the UnInstall case, so the tool receives "-u " with nothing
             // after it.
-            var proc = Process.Start(new ProcessStartInfo { FileName = "./config/AproDataSetup.exe", UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true, Arguments = "-u " + e.Argument.ToString(), CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden });
+            var proc = Process.Start(new ProcessStartInfo { FileName = setupTool, UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true, Arguments = "-u " + e.Argument.ToString(), CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden });
+            var errorRead = proc.StandardError.ReadToEndAsync();
+            var stdMsg = proc.StandardOutput.ReadToEnd();
             proc.WaitForExit();
-            ShowResult(proc.ExitCode, proc.StandardOutput.ReadToEnd(), proc.StandardError.ReadToEnd());
+            ShowResult(proc.ExitCode, stdMsg, errorRead.Result);
+            proc.Close();
         }
 
         /// <summary>
@@ -404,6 +429,10 @@ namespace DBTool
         /// </summary>
         private void Worker_RunWorker_Completed(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                MessageBox.Show((string)Application.Current.Resources["Error"] + e.Error.Message, (string)Application.Current.Resources["Error"], MessageBoxButton.OK, MessageBoxImage.Error);
+            }
             ShowUI();
             Updated_ListView();
         }

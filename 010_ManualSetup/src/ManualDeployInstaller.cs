@@ -10,6 +10,7 @@ using System.Diagnostics;
 using ManualSetup.Util;
 using ManuelSetup.Util;
 using System.Net.NetworkInformation;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 
 namespace ManualSetup
@@ -67,7 +68,7 @@ namespace ManualSetup
                         log("writeErrorTxt create folder or delete file " + ex.Message);
                     }
                 }
-                String strResult = "{ \"code\": \"0x8280C351\" ,\"msg\":\"" + msg + "\",\"taskid\":\"" + mTaskId + "\" ,\"type\":\"clientfota\"}";
+                String strResult = "{ \"code\": \"0x8280C351\" ,\"msg\":" + JsonConvert.ToString(msg) + ",\"taskid\":" + JsonConvert.ToString(mTaskId) + " ,\"type\":\"clientfota\"}";
                 writeText(mFotaDumpPath, strResult);
 
                 return;
@@ -168,7 +169,7 @@ namespace ManualSetup
             String clientFotaTaskIDcmd = "";
             if (clientFotaTaskID.Length > 0)
             {
-                clientFotaTaskIDcmd = " -taskid  " + clientFotaTaskID;
+                clientFotaTaskIDcmd = " -taskid  " + quoteArg(clientFotaTaskID);
             }
             String dir = Path.GetDirectoryName(assemblypath);
 
@@ -275,13 +276,13 @@ namespace ManualSetup
             tmpFOnly_newer_version = getCmdCheckStr(inOnly_newer_version, " -only_newer_version ");
             processStart.Arguments = "-apromanueSlientlinstall  -logAnthorFile _slient " +
                 " -serverip " + serverIP +
-                " -serverport " + tmpPort +
+                " -serverport " + quoteArg(tmpPort) +
                 " -clientip " + tmpClientIP +
-                " -clientport " + clientPort +
-                " -account " + inAccount + " -password " + inPassword +
-                " -desktopport " + desktopPort + " -undeployport " + undeployPort +
-                " -manuelport " + inServerInfo.portManuel + " -autoport " + inServerInfo.portAuto + " -console_version "
-                + inServerInfo.serverversion + " -timeout " + timeout +" " +
+                " -clientport " + quoteArg(clientPort) +
+                " -account " + quoteArg(inAccount) + " -password " + quoteArg(inPassword) +
+                " -desktopport " + quoteArg(desktopPort) + " -undeployport " + quoteArg(undeployPort) +
+                " -manuelport " + quoteArg(inServerInfo.portManuel) + " -autoport " + quoteArg(inServerInfo.portAuto) + " -console_version "
+                + quoteArg(inServerInfo.serverversion) + " -timeout " + timeout +" " +
                 tmpFBackup + tmpFOldmsi + tmpFReverseInstall + tmpFIgnore_client_exist + tmpFOnly_newer_version +
                 tmpOutOption + clientFotaTaskIDcmd;
             processStart.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
@@ -289,6 +290,7 @@ namespace ManualSetup
 
             p.WaitForExit();
             int inRet = p.ExitCode;
+            p.Close();
             log("run code = " + inRet);
             if (inRet != 20000)
             {
@@ -317,6 +319,7 @@ namespace ManualSetup
             p.WaitForExit();
 
             int inRet = p.ExitCode;
+            p.Close();
             log("exit code=" + inRet);
             if (inRet != 30001)
             {
@@ -341,6 +344,7 @@ namespace ManualSetup
 
                     p.WaitForExit();
                     int inRet = p.ExitCode;
+                    p.Close();
                     log("run code = " + inRet);
                 }
                 catch (Exception ex)
@@ -350,7 +354,7 @@ namespace ManualSetup
             }
             try
             {
-                Directory.Delete(AproShare.getRelayFolder());
+                Directory.Delete(AproShare.getRelayFolder(), true);
             }
             catch (Exception ex)
             {
@@ -375,6 +379,16 @@ namespace ManualSetup
         public void log(String msg)
         {
             mlog.log(msg);
+        }
+
+        /// <summary>
+        /// Quotes one relay argument by the Windows command-line rules, so that a value holding
+        /// spaces or quotes reaches the relay as one argument, as it is.
+        /// </summary>
+        private static String quoteArg(String value)
+        {
+            value = Regex.Replace(value ?? "", "(\\\\*)\"", "$1$1\\\"");
+            return "\"" + Regex.Replace(value, "(\\\\+)$", "$1$1") + "\"";
         }
 
         private bool writeText(String filename, String text)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Configuration.Install;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -56,5 +57,34 @@ public class ManualSetupTests
         Assert.IsType<WebException>(e);
         Assert.Equal("connect server fail", e.Message);
         Assert.Equal("connect server fail", File.ReadAllText(outFail));
+    }
+
+    [Fact]
+    public void SilentInstallHandsTheRelayEachValueAsOneArgument()
+    {
+        string root = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "BackEnd.sln")))
+            root = Path.GetDirectoryName(root.TrimEnd('/'));
+        TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        string port = ((IPEndPoint)free.LocalEndpoint).Port.ToString();
+        free.Stop();
+        Process console = Process.Start(new ProcessStartInfo("python3", "stubs/ConsoleServer/console_server.py --port " + port) { WorkingDirectory = root, UseShellExecute = false, RedirectStandardOutput = true });
+        try
+        {
+            console.StandardOutput.ReadLine();
+            ProcessStartInfo host = new ProcessStartInfo("mono", "examples/InstallerHost/bin/Debug/net48/InstallerHost.exe 010_ManualSetup/bin/Debug/net48/ManualSetup.dll " +
+                "/serverip=127.0.0.1 /serverport=" + port + " /clientip= /clientport= /desktopport= /undeployport= /timeout=15 \"/account=my admin\" /password=deploy-pass " +
+                "/backup= /oldmsi= /reverseinstall= /ignore_client_exist= /only_newer_version= /taskid= /outfail=") { WorkingDirectory = root, UseShellExecute = false, RedirectStandardOutput = true };
+            host.EnvironmentVariables["MONO_IOMAP"] = "all";
+            Process install = Process.Start(host);
+            string output = install.StandardOutput.ReadToEnd();
+            install.WaitForExit();
+            Assert.Contains("-account \"my admin\" -password deploy-pass", output);
+        }
+        finally
+        {
+            console.Kill();
+        }
     }
 }

@@ -73,7 +73,7 @@ public class ManualSetupTests
         try
         {
             console.StandardOutput.ReadLine();
-            ProcessStartInfo host = new ProcessStartInfo("mono", "examples/InstallerHost/bin/Debug/net48/InstallerHost.exe 010_ManualSetup/bin/Debug/net48/ManualSetup.dll " +
+            ProcessStartInfo host = new ProcessStartInfo("mono", "examples/InstallerHost/bin/Debug/net48/InstallerHost.exe ManualSetup/bin/Debug/net48/ManualSetup.dll " +
                 "/serverip=127.0.0.1 /serverport=" + port + " /clientip= /clientport= /desktopport= /undeployport= /timeout=15 \"/account=my admin\" /password=deploy-pass " +
                 "/backup= /oldmsi= /reverseinstall= /ignore_client_exist= /only_newer_version= /taskid= /outfail=") { WorkingDirectory = root, UseShellExecute = false, RedirectStandardOutput = true };
             host.EnvironmentVariables["MONO_IOMAP"] = "all";

@@ -313,7 +313,7 @@ namespace NorneNia
         private void onRemoteUpdate()
         {
             runRealy();
-            dynamic null_holder = null;
+            dynamic message = null;
             bool success = pipeConnect();
             if (!success)
             {
@@ -368,9 +368,9 @@ namespace NorneNia
                 {
                     // A reply that parses as JSON closes the window with its msg field, and the
                     // plain-text fallback below is skipped.
-                    dynamic null_default = JsonConvert.DeserializeObject(recvstr);
-                    string status = null_default["status"];
-                    string msg = null_default["msg"];
+                    dynamic run_result = JsonConvert.DeserializeObject(recvstr);
+                    string status = run_result["status"];
+                    string msg = run_result["msg"];
                    
                     setErrorClose(msg);
                     return;
@@ -418,7 +418,7 @@ namespace NorneNia
                     }
                     try
                     {
-                        null_holder = JsonConvert.DeserializeObject(line);
+                        message = JsonConvert.DeserializeObject(line);
                     }
                     catch (System.Exception e)
                     {
@@ -427,11 +427,11 @@ namespace NorneNia
                         sendClose();
                         return;
                     }
-                    string mode = null_holder["mode"];
+                    string mode = message["mode"];
 
                     if (mode.Equals("bar"))
                     {
-                        string report = null_holder["report"];
+                        string report = message["report"];
                         log("parse json repot = " + report);
                         double prec = 0;
                         try
@@ -462,14 +462,14 @@ namespace NorneNia
                     }
                     else if (mode.Equals("deployresult"))
                     {
-                        string agentidx = null_holder["idx"];
-                        string errorcode = null_holder["errorcode"];
+                        string agentidx = message["idx"];
+                        string errorcode = message["errorcode"];
                         string errormsg = "";
                         // Any errorcode other than "0" records that device's errormsg. A single
                         // "0" is enough to mark the whole run as successful.
                         if (!errorcode.Equals("0"))
                         {
-                            errormsg = null_holder["errormsg"];
+                            errormsg = message["errormsg"];
                             mErrorMsg = errormsg;                           
                         }
                         else
@@ -499,32 +499,32 @@ namespace NorneNia
                     else if (mode.Equals("connect"))
                     {
                         // A connect message always ends the session, using its msg as the error.
-                        mErrorMsg = (string)null_holder["msg"];
+                        mErrorMsg = (string)message["msg"];
                         sendClose();
                         return;
                     }
                     else if (mode.Equals("db_insert"))
                     {                        
-                        string code = null_holder["code"];
+                        string code = message["code"];
                         // Int32.Parse throws on a missing or non-numeric code. mDB_CODE keeps -1
                         // until a db_insert message arrives.
                         mDB_CODE = Int32.Parse(code);
                         if (!code.Equals("0"))
                         {
-                            mErrorMsg = (string)null_holder["msg"];
+                            mErrorMsg = (string)message["msg"];
                         }
                         sendClose();
                         return;
                     }
                     else if (mode.Equals("key_check"))
                     {
-                        // Leaving the loop with key_check means null_holder still holds this
-                        // message, and its code and msg are read below.
+                        // Leaving the loop with key_check means message still holds this
+                        // one, and its code and msg are read below.
                         break;
                     }
                 }
-                string key_code = null_holder["code"];
-                mErrorMsg = (string)null_holder["msg"];
+                string key_code = message["code"];
+                mErrorMsg = (string)message["msg"];
                 sendClose();
             }
             return;

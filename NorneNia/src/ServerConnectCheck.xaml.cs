@@ -89,10 +89,10 @@ namespace NorneNia
             
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                MessageConfirm res2 = new MessageConfirm(msg);
-                res2.Owner = this;
+                MessageConfirm confirm = new MessageConfirm(msg);
+                confirm.Owner = this;
                 Opacity = 0.5;
-                res2.ShowDialog();
+                confirm.ShowDialog();
                 Opacity = 1.0;
             }));
         }
@@ -112,42 +112,42 @@ namespace NorneNia
             String urlConsole = "https://" + m_ServiceIp + ":" + m_ServerPort + "/setting";
             String urlAgent = "https://" + m_ServiceIp + ":" + m_ServerPort + "/apro/port";
             String defaultAccont = "https://" + m_ServiceIp + ":" + m_ServerPort + "/apro/account";
-            String resJson1 = getServerRes(urlConsole, m_ServerPort, 30000);
-            if (resJson1.Length == 0)
+            String resConsole = getServerRes(urlConsole, m_ServerPort, 30000);
+            if (resConsole.Length == 0)
             {
                 log("dont get console ini");
                 closeWaitUi();
                 showErrorDialog("Failed to connect to the Server.");
                 return;
             }
-            String resJson2 = getServerRes(urlAgent, m_ServerPort, 30000);
-            if (resJson2.Length == 0)
+            String resAgent = getServerRes(urlAgent, m_ServerPort, 30000);
+            if (resAgent.Length == 0)
             {
                 log("dont get agent ini");
                 closeWaitUi();
                 showErrorDialog("Failed to connect to the Server.");
                 return;
             }
-            String resJson3 = getServerRes(defaultAccont, m_ServerPort, 30000);
-            if (resJson3.Length == 0)
+            String resAccount = getServerRes(defaultAccont, m_ServerPort, 30000);
+            if (resAccount.Length == 0)
             {
                 log("dont get defailt account ");
                 closeWaitUi();
                 showErrorDialog("Failed to connect to the Server.");
                 return;
             }
-            dynamic data1 = null;
-            dynamic data2 = null;
-            dynamic data3 = null;
+            dynamic jsonConsole = null;
+            dynamic jsonAgent = null;
+            dynamic jsonAccount = null;
             try
             {
-                data1 = Newtonsoft.Json.JsonConvert.DeserializeObject(resJson1);
-                data2 = Newtonsoft.Json.JsonConvert.DeserializeObject(resJson2);
-                data3 = Newtonsoft.Json.JsonConvert.DeserializeObject(resJson3);
-                String maneulPort= data1["ManualDeploy"];
-                String portAuto = data1["AutoDeploy"];
-                String accont = data3.account;
-                String password = data3.password;
+                jsonConsole = Newtonsoft.Json.JsonConvert.DeserializeObject(resConsole);
+                jsonAgent = Newtonsoft.Json.JsonConvert.DeserializeObject(resAgent);
+                jsonAccount = Newtonsoft.Json.JsonConvert.DeserializeObject(resAccount);
+                String maneulPort= jsonConsole["ManualDeploy"];
+                String portAuto = jsonConsole["AutoDeploy"];
+                String accont = jsonAccount.account;
+                String password = jsonAccount.password;
                 String portClient = null;
                 String portDesktop = null;
                 String portUndeploy = null;
@@ -163,24 +163,23 @@ namespace NorneNia
                     showErrorDialog("server account data errror,please check version");
                     return;
                 }
-                int i2 = 0;
-                while (i2 < data2.Count)
+                int i = 0;
+                while (i < jsonAgent.Count)
                 {
-                    var tmp = data2[i2].name;
-                    String name = tmp;
+                    String name = jsonAgent[i].name;
                     if (name.CompareTo("https") == 0)
                     {
-                        portClient = data2[i2].value;
+                        portClient = jsonAgent[i].value;
                     }
                     else if (name.CompareTo("remote") == 0)
                     {
-                        portDesktop = data2[i2].value;
+                        portDesktop = jsonAgent[i].value;
                     }
                     else if (name.CompareTo("undeploy") == 0)
                     {
-                        portUndeploy = data2[i2].value;
+                        portUndeploy = jsonAgent[i].value;
                     }
-                    i2++;
+                    i++;
                 }
                 if (portClient == null || portDesktop == null || portUndeploy == null)
                 {
@@ -202,19 +201,19 @@ namespace NorneNia
                 m_DeviceIp = network.getDeviceIp(m_ServiceIp,m_ServerPort);
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    MainWindow b=new MainWindow();
-                    b.mAccount = accont;
-                    b.mPassword = password;
-                    b.mPortManuel = maneulPort;
-                    b.mPortAuto = portAuto;
-                    b.mPortClient = portClient;
-                    b.mPortDesktop = portDesktop;
-                    b.mPortUndeploy = portUndeploy;
-                    b.mTitleName = m_TitleName;
-                    b.mServerIp = m_ServiceIp;
-                    b.mPortServer = m_ServerPort;
-                    b.mDeviceIp = m_DeviceIp;
-                    b.Show();
+                    MainWindow mainWindow = new MainWindow();
+                    mainWindow.mAccount = accont;
+                    mainWindow.mPassword = password;
+                    mainWindow.mPortManuel = maneulPort;
+                    mainWindow.mPortAuto = portAuto;
+                    mainWindow.mPortClient = portClient;
+                    mainWindow.mPortDesktop = portDesktop;
+                    mainWindow.mPortUndeploy = portUndeploy;
+                    mainWindow.mTitleName = m_TitleName;
+                    mainWindow.mServerIp = m_ServiceIp;
+                    mainWindow.mPortServer = m_ServerPort;
+                    mainWindow.mDeviceIp = m_DeviceIp;
+                    mainWindow.Show();
                 }));
                 isSuceess= true;
             }

@@ -14,8 +14,8 @@ namespace AmtComponent
     {
         static void Main(string[] args)
         {
-            ManHandler MyAdvancedManHandler = new ManHandler();
-            MyAdvancedManHandler.Run();
+            ManHandler server = new ManHandler();
+            server.Run();
         }
 
         public static void log(string msg)

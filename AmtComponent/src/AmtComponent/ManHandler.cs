@@ -75,8 +75,8 @@ namespace AmtComponent
                     mTimer.Stop();
                     mRun = true;
                 }
-                WebAmtRequest sR = new WebAmtRequest(pipe, mlog, mClientList, this);
-                sR.run();
+                WebAmtRequest webRequest = new WebAmtRequest(pipe, mlog, mClientList, this);
+                webRequest.run();
 
                 pipe.close();
 

@@ -13,19 +13,19 @@ namespace ValroTec.Util
         public static void SetLanguageDictionary(Window win , String forceLang = "")
         {
             ResourceDictionary dict = new ResourceDictionary();
-            var mCurrentLanguage = Thread.CurrentThread.CurrentCulture.ToString();
+            var currentLanguage = Thread.CurrentThread.CurrentCulture.ToString();
             if (forceLang.Length > 0)
             {
-                mCurrentLanguage = forceLang;
+                currentLanguage = forceLang;
             }
 
             // The prefix checks include the hyphen, so a bare neutral name such as "ja" falls
             // through to en-US.
-            if (mCurrentLanguage.StartsWith("zh-"))
+            if (currentLanguage.StartsWith("zh-"))
             {
                 // zh-Hant and the Hong Kong, Macau and Taiwan names use zh-TW. Every other zh-
                 // name uses zh-CN.
-                switch (mCurrentLanguage)
+                switch (currentLanguage)
                 {
                     case "zh-Hant":
                     case "zh-HK":
@@ -45,27 +45,27 @@ namespace ValroTec.Util
                         break;
                 }
             }
-            else if (mCurrentLanguage.StartsWith("ja-"))
+            else if (currentLanguage.StartsWith("ja-"))
             {
                 dict.Source = new Uri("..\\lang\\StringResource.ja-JP.xaml", UriKind.Relative);
             }
-            else if (mCurrentLanguage.StartsWith("de-"))
+            else if (currentLanguage.StartsWith("de-"))
             {
                 dict.Source = new Uri("..\\lang\\StringResource.de.xaml", UriKind.Relative);
             }
-            else if (mCurrentLanguage.StartsWith("fr-"))
+            else if (currentLanguage.StartsWith("fr-"))
             {
                 dict.Source = new Uri("..\\lang\\StringResource.fr.xaml", UriKind.Relative);
             }
-            else if (mCurrentLanguage.StartsWith("es-"))
+            else if (currentLanguage.StartsWith("es-"))
             {
                 dict.Source = new Uri("..\\lang\\StringResource.es.xaml", UriKind.Relative);
             }
-            else if (mCurrentLanguage.StartsWith("ko-"))
+            else if (currentLanguage.StartsWith("ko-"))
             {
                 dict.Source = new Uri("..\\lang\\StringResource.ko.xaml", UriKind.Relative);
             }
-            else if (mCurrentLanguage.StartsWith("ru-"))
+            else if (currentLanguage.StartsWith("ru-"))
             {
                 dict.Source = new Uri("..\\lang\\StringResource.ru.xaml", UriKind.Relative);
             }

@@ -304,7 +304,7 @@ namespace DBTool
             }
             else
             {
-                MessageBox.Show((string)("Exit code: " + exitCode.ToString() + " " + (!String.IsNullOrEmpty(errorMsg) ? " " + errorMsg : "") + " " + (!String.IsNullOrEmpty(stdMsg) ? " " + stdMsg : "")), (string)Application.Current.Resources["Error"], MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show("Exit code: " + exitCode.ToString() + " " + (!String.IsNullOrEmpty(errorMsg) ? " " + errorMsg : "") + " " + (!String.IsNullOrEmpty(stdMsg) ? " " + stdMsg : ""), (string)Application.Current.Resources["Error"], MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -353,7 +353,7 @@ namespace DBTool
             }
             else
             {
-                MessageBox.Show((string)("Exit code: " + proc.ExitCode.ToString() + " " + (!String.IsNullOrEmpty(errorMsg) ? " " + errorMsg : "") + " " + (!String.IsNullOrEmpty(stdMsg) ? " " + stdMsg : "")), (string)Application.Current.Resources["Error"], MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show("Exit code: " + proc.ExitCode.ToString() + " " + (!String.IsNullOrEmpty(errorMsg) ? " " + errorMsg : "") + " " + (!String.IsNullOrEmpty(stdMsg) ? " " + stdMsg : ""), (string)Application.Current.Resources["Error"], MessageBoxButton.OK, MessageBoxImage.Error);
             }
             proc.Close();
         }

@@ -321,7 +321,7 @@ namespace ManualSetup
             int inRet = p.ExitCode;
             p.Close();
             log("exit code=" + inRet);
-            if (inRet != 30001)
+            if (inRet != AproShare.EXIT_UI_SUCCESS)
             {
                 throw new System.ApplicationException("Deploy  Installation aborted!");
             }

@@ -65,7 +65,7 @@ namespace NetComponent
                 if (mIgnoreCert)
                 {
                     ServicePointManager.ServerCertificateValidationCallback =
-                    (RemoteCertificateValidationCallback)((sender, cert, chain, error) => true);
+                    (sender, cert, chain, error) => true;
                 }
                 mCws = new ClientWebSocket();
                 if (mSubProtocol != null && mSubProtocol.Length > 0)
